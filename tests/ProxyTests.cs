@@ -36,10 +36,10 @@ namespace Atlassian.Confluence.SimpleSoapProxy.Tests
             ProxyProcesses.Send("POST", ProxyUrl("/service"), null, "x").Close();
             Assert.Contains("Creating outbound request.", File.ReadAllText(_processes.ProxyLogPath));
 
-            string quietDirectory;
-            var quietPort = _processes.StartProxy(false, out quietDirectory);
+            string quietLogPath;
+            var quietPort = _processes.StartProxy(false, out quietLogPath);
             ProxyProcesses.Send("POST", "http://localhost:" + quietPort + "/service", null, "x").Close();
-            var quietLog = File.ReadAllText(Path.Combine(quietDirectory, "SimpleSoapProxy.log"));
+            var quietLog = File.ReadAllText(quietLogPath);
             Assert.Contains("\tError\t", quietLog);
             Assert.DoesNotContain("\tDebug\t", quietLog);
             Assert.DoesNotContain("\tInfo\t", quietLog);
