@@ -40,13 +40,14 @@ namespace Atlassian.Confluence.SimpleSoapProxy
             for (int index = 0; index < processesByName.Length; index++)
             {
                 processIndexdName = index == 0 ? processName : processName + "#" + index;
-                var processId = new PerformanceCounter("Process", "ID Process", processIndexdName);
-
-                int id =
-                    Convert.ToInt32(Math.Truncate(processId.NextValue()));
-                if (id == pid)
+                using (var processId = new PerformanceCounter("Process", "ID Process", processIndexdName))
                 {
-                    return processIndexdName;
+                    int id =
+                        Convert.ToInt32(Math.Truncate(processId.NextValue()));
+                    if (id == pid)
+                    {
+                        return processIndexdName;
+                    }
                 }
             }
 
@@ -55,10 +56,11 @@ namespace Atlassian.Confluence.SimpleSoapProxy
 
         private Process findPidFromIndexedProcessName(string indexedProcessName)
         {
-            var parentId = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName);
-
-            return Process.GetProcessById(
-                Convert.ToInt32(Math.Truncate(parentId.NextValue())));
+            using (var parentId = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName))
+            {
+                return Process.GetProcessById(
+                    Convert.ToInt32(Math.Truncate(parentId.NextValue())));
+            }
         }
 
     }

@@ -116,6 +116,7 @@ namespace Atlassian.Confluence.SimpleSoapProxy
                                        "Upstream Status Description: " + failureResponse.StatusDescription);
                     response.StatusDescription = failureResponse.StatusDescription;
                     response.Headers.Add(RemoteSoapErrorHeader, webException.Message);
+                    failureResponse.Close();
                     response.Close();
                 }
             }
@@ -143,11 +144,19 @@ namespace Atlassian.Confluence.SimpleSoapProxy
 
                 var remoteRequest = createRequest(request);
 
-                var upstreamRequest = remoteRequest.GetRequestStream();
-
-                _logger.LogMessage(LogSeverity.Info, "Buffering request content.");
-                bufferStreamToStream(request.InputStream, upstreamRequest, bufferSize);
-                upstreamRequest.Close();
+                if (remoteRequest.Method != "GET" && remoteRequest.Method != "HEAD")
+                {
+                    var upstreamRequest = remoteRequest.GetRequestStream();
+                    try
+                    {
+                        _logger.LogMessage(LogSeverity.Info, "Buffering request content.");
+                        bufferStreamToStream(request.InputStream, upstreamRequest, bufferSize);
+                    }
+                    finally
+                    {
+                        upstreamRequest.Close();
+                    }
+                }
                 request.InputStream.Close();
 
                 HttpWebResponse upstreamResponse = null;
@@ -187,7 +196,10 @@ namespace Atlassian.Confluence.SimpleSoapProxy
                                          : new NetworkCredential(details.User, details.Password, details.Domain);
 
             outRequest.Accept = "*/*";
-            outRequest.ContentLength = inRequest.ContentLength64;
+            if (inRequest.ContentLength64 > 0)
+            {
+                outRequest.ContentLength = inRequest.ContentLength64;
+            }
             outRequest.ContentType = inRequest.ContentType;
             outRequest.Method = inRequest.HttpMethod;
             outRequest.Headers.Add("SOAPAction", inRequest.Headers["SOAPAction"]);
@@ -200,7 +212,7 @@ namespace Atlassian.Confluence.SimpleSoapProxy
                 {
                     outRequest.CookieContainer = new CookieContainer();
                 }
-                outRequest.CookieContainer.Add(inRequest.Url, inRequest.Cookies);
+                outRequest.CookieContainer.Add(outRequest.RequestUri, inRequest.Cookies);
             }
 
             return outRequest;
@@ -210,7 +222,7 @@ namespace Atlassian.Confluence.SimpleSoapProxy
         {
             var urlBuilder = new UriBuilder(rootRemoteUrl);
             urlBuilder.Path = urlBuilder.Path.TrimEnd('/') + "/" + requestAbsolutePath.TrimStart('/');
-            urlBuilder.Query = requestQuery;
+            urlBuilder.Query = requestQuery.TrimStart('?');
 
             return urlBuilder.Uri.ToString();
         }

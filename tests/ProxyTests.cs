@@ -76,8 +76,22 @@ namespace Atlassian.Confluence.SimpleSoapProxy.Tests
                 Assert.Contains("UpstreamSession=", response.Headers["Set-Cookie"]);
                 var body = ProxyProcesses.ReadBody(response);
                 Assert.Contains("<SoapAction>urn:GetList</SoapAction>", body);
+                Assert.Contains("<Cookie>ClientSession=abc</Cookie>", body);
                 Assert.Contains("<PathAndQuery>/sites/a/service/Lists.asmx?op=GetList</PathAndQuery>", body);
                 Assert.Contains("<RequestBody>&lt;GetList&gt;tasks&lt;/GetList&gt;</RequestBody>", body);
+            }
+        }
+
+        [Fact]
+        public void ForwardsChunkedRequestBody()
+        {
+            var headers = RemoteHeaders();
+            headers["Transfer-Encoding"] = "chunked";
+
+            using (var response = ProxyProcesses.Send("POST", ProxyUrl("/service"), headers, "<GetList>tasks</GetList>"))
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Contains("<RequestBody>&lt;GetList&gt;tasks&lt;/GetList&gt;</RequestBody>", ProxyProcesses.ReadBody(response));
             }
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for the remote SOAP web service that SimpleSoapProxy forwards to; the real one can't be had here.
 // Usage: UpstreamSoapServer.exe <port> <user> <password>; listens on http://localhost:<port>/.
 // A request without the right Basic credentials gets 401 with a Basic challenge; an authorised one gets
-// 200, text/xml, one cookie and a SOAP envelope holding the request's SOAPAction, path and query, and body.
+// 200, text/xml, one cookie and a SOAP envelope holding the request's SOAPAction, Cookie header, path and query, and body.
 using System;
 using System.IO;
 using System.Net;
@@ -42,6 +42,7 @@ namespace UpstreamSoapServer
                 var envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?>"
                     + "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><EchoResponse>"
                     + "<SoapAction>" + SecurityElement.Escape(request.Headers["SOAPAction"]) + "</SoapAction>"
+                    + "<Cookie>" + SecurityElement.Escape(request.Headers["Cookie"]) + "</Cookie>"
                     + "<PathAndQuery>" + SecurityElement.Escape(request.Url.PathAndQuery) + "</PathAndQuery>"
                     + "<RequestBody>" + SecurityElement.Escape(body) + "</RequestBody>"
                     + "</EchoResponse></soap:Body></soap:Envelope>";
