@@ -35,23 +35,23 @@ namespace Atlassian.Confluence.SimpleSoapProxy
         {
             string processName = Process.GetProcessById(pid).ProcessName;
             Process[] processesByName = Process.GetProcessesByName(processName);
-            string processIndexdName = null;
+            string indexedProcessName = null;
 
             for (int index = 0; index < processesByName.Length; index++)
             {
-                processIndexdName = index == 0 ? processName : processName + "#" + index;
-                using (var processId = new PerformanceCounter("Process", "ID Process", processIndexdName))
+                indexedProcessName = index == 0 ? processName : processName + "#" + index;
+                using (var processId = new PerformanceCounter("Process", "ID Process", indexedProcessName))
                 {
                     int id =
                         Convert.ToInt32(Math.Truncate(processId.NextValue()));
                     if (id == pid)
                     {
-                        return processIndexdName;
+                        return indexedProcessName;
                     }
                 }
             }
 
-            return processIndexdName;
+            return indexedProcessName;
         }
 
         private Process findPidFromIndexedProcessName(string indexedProcessName)
