@@ -27,6 +27,7 @@ namespace Atlassian.Confluence.SimpleSoapProxy
         }
 
         private const int UpstreamErrorCode = 502;
+        private const int BufferSize = 1024;
         private const string RemoteSoapUrlHeader = "RemoteSoapAddress";
         private const string RemoteSoapUserHeader = "RemoteSoapUser";
         private const string RemoteSoapPassHeader = "RemoteSoapPassword";
@@ -131,9 +132,6 @@ namespace Atlassian.Confluence.SimpleSoapProxy
 
         public void HandleRequest(IHttpListenerRequest request, IHttpListenerResponse response)
         {
-            
-            const int bufferSize = 1024;
-
             try
             {
                 _logger.LogMessage(LogSeverity.Info, "Handling request.");
@@ -150,7 +148,7 @@ namespace Atlassian.Confluence.SimpleSoapProxy
                     try
                     {
                         _logger.LogMessage(LogSeverity.Info, "Buffering request content.");
-                        bufferStreamToStream(request.InputStream, upstreamRequest, bufferSize);
+                        bufferStreamToStream(request.InputStream, upstreamRequest, BufferSize);
                     }
                     finally
                     {
@@ -317,7 +315,7 @@ namespace Atlassian.Confluence.SimpleSoapProxy
             try
             {
                 upstreamResponse = inResponse.GetResponseStream();
-                bufferStreamToStream(upstreamResponse, outResponse.OutputStream, 1024);
+                bufferStreamToStream(upstreamResponse, outResponse.OutputStream, BufferSize);
                 outResponse.OutputStream.Close();
             }
             finally
